@@ -1,0 +1,87 @@
+using System.Security;
+using Zalvetor.Exodus.Utilities;
+using Zalvetor.UFEDPermissionManager.DAL;
+using Zalvetor.UFEDPermissionManager.DataObjects;
+using Zalvetor.UFEDPermissionManager.Enums;
+
+namespace Zalvetor.UFEDPermissionManager.Managers
+{
+    public class UsersManager
+    {
+        public static UsersManager Current { get; private set; }
+
+        public static bool IsLoggedIn
+        {
+            get { return Current != null; }
+        }
+
+        public Profile Profile { get; private set; }
+        public PermissionsCache PermissionsCache { get; private set; }
+
+        UsersManager()
+        {
+            PermissionsCache = PermissionsCache.AllAllowed;
+        }
+
+        UsersManager(User user)
+        {
+            if (user != null)
+            {
+                Profile profile = DataProvider.GetProfile(user);
+                if (profile != null)
+                {
+                    Profile = profile;
+                    PermissionsCache = new PermissionsCache(profile);
+                }
+                else
+                {
+                    PermissionsCache = PermissionsCache.AllAllowed;
+                }
+            }
+            else
+            {
+                PermissionsCache = PermissionsCache.AllAllowed;
+            }
+        }
+
+        public static LoginResult Login()
+        {
+            UsersManager current = new UsersManager();
+            Current = current;
+
+            return LoginResult.Success;
+        }
+
+        public static LoginResult Login(string username, SecureString password, bool adminOnly)
+        {
+            User user;
+            bool isLoggedIn = DataProvider.LoginUser(username, password, adminOnly, out user);
+
+            if (isLoggedIn)
+            {
+                UsersManager current = new UsersManager(user);
+                Current = current;
+
+                return LoginResult.Success;
+            }
+
+            return LoginResult.Failure;
+        }
+
+        public static bool ChangePassword(User user, SecureString oldPassword, SecureString newPassword)
+        {
+            if (oldPassword.ToUnsecureString() == newPassword.ToUnsecureString())
+            {
+                throw new SecurityException("Old password must be different from new password!");
+            }
+
+            var result = DataProvider.ChangeUserPassword(user, newPassword);
+            return result;
+        }
+
+        public static bool AnyApplicationUsersExist
+        {
+            get { return DataProvider.AnyUsersExist(); }
+        }
+    }
+}
