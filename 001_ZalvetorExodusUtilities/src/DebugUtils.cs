@@ -5,8 +5,7 @@ namespace Zalvetor.Exodus.Utilities
         public static bool Active = true;
 
         /// <summary>
-        /// The condition and message are never checked, so this call does nothing whether Active is
-        /// true or false.
+        /// Asserts the condition with the message while Active is true; does nothing otherwise.
         /// </summary>
         public static void DebugAssert(bool condition, string message)
         {
@@ -14,6 +13,8 @@ namespace Zalvetor.Exodus.Utilities
             {
                 return;
             }
+
+            System.Diagnostics.Debug.Assert(condition, message);
         }
     }
 }

@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using log4net;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Zalvetor.Exodus.Utilities.Commands
 {

@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using System.Windows.Input;
 using Zalvetor.Exodus.Infrastructure.Synchronization;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Zalvetor.Exodus.Utilities.Commands
 {
