@@ -5,7 +5,6 @@ using System.DirectoryServices.AccountManagement;
 using Zalvetor.Exodus.Utilities.Commands;
 using Exodus.Controls;
 using Exodus.Controls.ExtensionMethods;
-using Zalvetor.UFEDPermissionManager.ConfigurationManager;
 using System.Windows;
 using System.Linq;
 

@@ -1,7 +1,5 @@
 using System.ComponentModel;
 using Zalvetor.Exodus.Utilities.Commands;
-using Zalvetor.Exodus.Utilities.Logs;
-using Zalvetor.UFEDPermissionManager.ConfigurationManager;
 using Zalvetor.UFEDPermissionManager.DataObjects;
 using Exodus.Controls;
 using Exodus.Controls.ExtensionMethods;

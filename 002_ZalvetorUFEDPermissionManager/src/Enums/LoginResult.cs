@@ -1,0 +1,8 @@
+namespace Zalvetor.UFEDPermissionManager.Enums
+{
+    public enum LoginResult
+    {
+        Success,
+        Failure
+    }
+}
