@@ -194,7 +194,7 @@ namespace Zalvetor.UFEDPermissionManager
 
         public static bool GroupExists(this GroupPrincipal groupPrincipal)
         {
-            return GroupPrincipal.FindByIdentity(PrincipalContext, ApplicationGroupPrincipal.SamAccountName) != null;
+            return GroupPrincipal.FindByIdentity(PrincipalContext, groupPrincipal.SamAccountName) != null;
         }
 
         public static bool MustChangePasswordAtNextLogon(this UserPrincipal user)
