@@ -103,7 +103,10 @@ namespace Zalvetor.UFEDPermissionManager.Tests
         {
             var user = AddUser(AddProfile(2), "old");
 
+            Assert.True(DataProvider.ChangeUserPassword(user, null));
+            Assert.Equal(LoginResult.Success, UsersManager.Login(user.Username, Secure("old"), false));
             Assert.Throws<SecurityException>(() => UsersManager.ChangePassword(user, Secure("old"), Secure("old")));
+            Assert.Throws<SecurityException>(() => UsersManager.ChangePassword(user, Secure("wrong"), Secure("new")));
             Assert.True(UsersManager.ChangePassword(user, Secure("old"), Secure("new")));
 
             Assert.Equal(LoginResult.Failure, UsersManager.Login(user.Username, Secure("old"), false));

@@ -1134,7 +1134,8 @@ WHERE   P.[CategoryId] IN
         }
 
         /// <summary>
-        /// The hash is computed before the transaction begins. False means no user had this Id.
+        /// The hash is computed before the transaction begins; a null password keeps the stored
+        /// hash. False means no user had this Id.
         /// </summary>
         public static Boolean ChangeUserPassword(User user, SecureString password)
         {
@@ -1142,7 +1143,7 @@ WHERE   P.[CategoryId] IN
             {
                 try
                 {
-                    string hash = Security.CreateHash((password ?? user.Password).ToUnsecureString());
+                    string hash = password == null ? user.Password.ToUnsecureString() : Security.CreateHash(password.ToUnsecureString());
                     using (SQLiteTransaction transaction = connection.BeginTransaction())
                     {
                         var command = CreateCommand(

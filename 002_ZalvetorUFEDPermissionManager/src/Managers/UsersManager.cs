@@ -1,8 +1,10 @@
+using System.Linq;
 using System.Security;
 using Zalvetor.Exodus.Utilities;
 using Zalvetor.UFEDPermissionManager.DAL;
 using Zalvetor.UFEDPermissionManager.DataObjects;
 using Zalvetor.UFEDPermissionManager.Enums;
+using Zalvetor.UFEDPermissionManager.Utils;
 
 namespace Zalvetor.UFEDPermissionManager.Managers
 {
@@ -73,6 +75,12 @@ namespace Zalvetor.UFEDPermissionManager.Managers
             if (oldPassword.ToUnsecureString() == newPassword.ToUnsecureString())
             {
                 throw new SecurityException("Old password must be different from new password!");
+            }
+
+            User storedUser = DataProvider.GetUsers().FirstOrDefault(u => u.Equals(user));
+            if (storedUser != null && !Security.MatchHash(storedUser.Password.ToUnsecureString(), oldPassword.ToUnsecureString()))
+            {
+                throw new SecurityException("Old password is incorrect!");
             }
 
             var result = DataProvider.ChangeUserPassword(user, newPassword);
