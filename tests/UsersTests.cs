@@ -118,7 +118,7 @@ namespace Zalvetor.UFEDPermissionManager.Tests
         {
             var machine = new DirectoryEntry("WinNT://" + Environment.MachineName + ",computer");
             var otherGroupName = Unique("group");
-            Assert.NotNull(machine.CreateGroup("Zalvetor", "Application users"));
+            Assert.NotEqual(Guid.Empty.ToString(), machine.CreateGroup("Zalvetor", "Application users"));
             machine.CreateGroup(otherGroupName, null);
             Assert.True(PermissionsExtensions.GroupExists(otherGroupName));
             Assert.False(PermissionsExtensions.GroupExists(Unique("group")));

@@ -290,8 +290,8 @@ namespace Zalvetor.UFEDPermissionManager
                     entry.SetGroupDescription(description);
                 }
 
-                guid = entry.Guid.ToString();
                 entry.CommitChanges();
+                guid = entry.Guid.ToString();
             }
 
             return guid;

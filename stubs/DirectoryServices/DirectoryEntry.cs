@@ -18,7 +18,7 @@ namespace System.DirectoryServices
 
         internal readonly Dictionary<string, object> Properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         internal readonly List<Account> Members = new List<Account>();
-        internal readonly Guid Guid = Guid.NewGuid();
+        internal Guid Guid;
         internal string SchemaClassName;
         internal string Password;
 
@@ -108,10 +108,14 @@ namespace System.DirectoryServices
         }
 
         /// <summary>
-        /// Changes reach the store as they are made, so there is nothing left to write.
+        /// Changes reach the store as they are made; a new account gets its Guid only here.
         /// </summary>
         public void CommitChanges()
         {
+            if (Account != null && Account.Guid == Guid.Empty)
+            {
+                Account.Guid = Guid.NewGuid();
+            }
         }
 
         public void Close()
