@@ -140,25 +140,23 @@ namespace Zalvetor.UFEDPermissionManager
                     _log.InfoFormat("ImportExportHelper.Import: existing database filename '{0}'", existingDatabaseFile);
                     _log.InfoFormat("ImportExportHelper.Import: new database filename '{0}'", newDatabaseFile);
 
-                    // The old file has to go first because File.Move throws when the destination
-                    // already exists. From here until the Move completes, no database file exists
-                    // at that path.
-                    File.Delete(existingDatabaseFile);
-
-                    _log.InfoFormat("ImportExportHelper.Import: existing database '{0}' was deleted. Exists='{1}'", existingDatabaseFile, File.Exists(existingDatabaseFile));
-
                     GC.Collect();
 
 
-                    _log.InfoFormat("ImportExportHelper.Import: Moving new database '{0}' to existing database path '{1}'", newDatabaseFile, existingDatabaseFile);
-                    File.Move(newDatabaseFile, existingDatabaseFile);
-                    _log.InfoFormat("ImportExportHelper.Import: Moved! new database '{0}' to existing database path '{1}'", newDatabaseFile, existingDatabaseFile);
+                    // The copy overwrites the old file in one call, so when it fails the existing
+                    // database stays as it was.
+                    _log.InfoFormat("ImportExportHelper.Import: Copying new database '{0}' to existing database path '{1}'", newDatabaseFile, existingDatabaseFile);
+                    File.Copy(newDatabaseFile, existingDatabaseFile, true);
+                    _log.InfoFormat("ImportExportHelper.Import: Copied! new database '{0}' to existing database path '{1}'", newDatabaseFile, existingDatabaseFile);
                 }
                 finally
                 {
                     // This runs on success and on failure, before the outer catch shows its
                     // message, so no extracted copy is left in the temp folder.
-                    DeleteDirectory(unzipPath);
+                    if (Directory.Exists(unzipPath))
+                    {
+                        DeleteDirectory(unzipPath);
+                    }
                 }
 
 
