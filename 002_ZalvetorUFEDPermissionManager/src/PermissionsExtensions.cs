@@ -108,6 +108,7 @@ namespace Zalvetor.UFEDPermissionManager
         {
             DirectoryEntry parent = directoryEntry.Parent;
             parent.Children.Remove(directoryEntry);
+            parent.Close();
 
             directoryEntry.Close();
         }

@@ -101,9 +101,13 @@ namespace Zalvetor.UFEDPermissionManager.DAL
                                 selectCommand.Parameters.AddRange(parameters);
                             }
 
-                            object scalar = selectCommand.ExecuteScalar();
+                            DbDataRecord record;
+                            using (var reader = selectCommand.ExecuteReader())
+                            {
+                                record = reader.Cast<DbDataRecord>().FirstOrDefault();
+                            }
                             transaction.Commit();
-                            return scalar as DbDataRecord;
+                            return record;
                         }
                         finally
                         {
@@ -596,6 +600,7 @@ namespace Zalvetor.UFEDPermissionManager.DAL
                             new SQLiteParameter("@name", DbType.String) { Value = name },
                             new SQLiteParameter("@description", DbType.String) { Value = description });
                         int updateResult = updateCommand.ExecuteNonQuery();
+                        updateCommand.Dispose();
                         // When no profile has this Id, nothing is changed and false is returned
                         // before any links are rewritten.
                         if (updateResult == 0)
@@ -972,6 +977,7 @@ namespace Zalvetor.UFEDPermissionManager.DAL
                             new SQLiteParameter("@description", DbType.String) { Value = description },
                             new SQLiteParameter("@enabled", DbType.String) { Value = Convert.ToInt32(enabled) });
                         int nonQueryResult = command.ExecuteNonQuery();
+                        command.Dispose();
                         // False means no user had this Id, and nothing was changed.
                         if (nonQueryResult == 0)
                         {
@@ -1153,6 +1159,7 @@ WHERE   P.[CategoryId] IN
                                     new SQLiteParameter("@userId", DbType.Int32) { Value = user.Id },
                                     new SQLiteParameter("@password", DbType.String) { Value = hash });
                         int nonQueryResult = command.ExecuteNonQuery();
+                        command.Dispose();
                         if (nonQueryResult == 0)
                         {
                             transaction.Rollback();
