@@ -202,8 +202,7 @@ namespace Zalvetor.UFEDPermissionManager
         {
             DirectoryEntry underlyingEntry = user.GetUnderlyingObject() as DirectoryEntry;
             
-            bool mustChangePassword = Convert.ToInt32(underlyingEntry.Properties["passwordExpired"][0]) == 1;
-            return mustChangePassword;
+            return Convert.ToInt32(underlyingEntry.Properties["passwordExpired"][0]) == 1;
         }
 
         public static IEnumerable<UserPrincipal> ApplicationUsers
@@ -230,9 +229,7 @@ namespace Zalvetor.UFEDPermissionManager
                 GroupPrincipal groupPrincipal = new GroupPrincipal(PrincipalContext);
 
                 PrincipalSearcher principalSearcher = new PrincipalSearcher(groupPrincipal);
-                PrincipalSearchResult<Principal> groups = principalSearcher.FindAll();
-
-                return groups;
+                return principalSearcher.FindAll();
             }
         }
 

@@ -26,8 +26,7 @@ namespace Zalvetor.Exodus.Utilities.ApplicationsData
         /// <returns></returns>
         protected override string GetCommonPersistentFolder()
         {
-            var commonPersistentFolder = Path.Combine(SafeLocationDir, "Exodus");
-            return commonPersistentFolder;
+            return Path.Combine(SafeLocationDir, "Exodus");
         }
 
         /// <summary>

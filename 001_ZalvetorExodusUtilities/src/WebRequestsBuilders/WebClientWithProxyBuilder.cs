@@ -21,11 +21,10 @@ namespace Zalvetor.Exodus.Utilities.WebRequestsBuilders
 
         private static WebClient ConfigureWebClient(IWebProxyBuilder proxyBuilder)
         {
-            var webClient = new WebClient
+            return new WebClient
             {
                 Proxy = proxyBuilder.Construct()
             };
-            return webClient;
         }
     }
 }

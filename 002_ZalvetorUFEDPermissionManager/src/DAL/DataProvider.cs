@@ -50,8 +50,7 @@ namespace Zalvetor.UFEDPermissionManager.DAL
                             // ToArray is required here. The reader and the connection are disposed
                             // as soon as this method returns, so rows must be materialized first.
                             // A deferred sequence would be read against a closed reader.
-                            var records = reader.Cast<DbDataRecord>().ToArray();
-                            return records;
+                            return reader.Cast<DbDataRecord>().ToArray();
                         }
                     }
                 }
@@ -292,8 +291,7 @@ namespace Zalvetor.UFEDPermissionManager.DAL
             // The length is measured from the first ';' in the whole string. If another key came
             // before Data Source, the slice would be wrong or Substring would throw.
             int length = ConnectionString.IndexOf(';') - dataSource.Length;
-            var databaseFilename = ConnectionString.Substring(startIndex, length);
-            return databaseFilename;
+            return ConnectionString.Substring(startIndex, length);
         }
 
         #region CrimeType
@@ -318,8 +316,7 @@ namespace Zalvetor.UFEDPermissionManager.DAL
             string name = GetString(record, "Name");
             string description = GetString(record, "Description");
 
-            var crimeType = new CrimeType(id.Value, name, description);
-            return crimeType;
+            return new CrimeType(id.Value, name, description);
         }
 
         public static IEnumerable<CrimeType> GetCrimeTypes()
@@ -402,8 +399,7 @@ namespace Zalvetor.UFEDPermissionManager.DAL
             string name = GetString(record, "Name");
             int? parentCategoryId = GetInt(record, "ParentCategoryId");
 
-            var category = new Category(id.Value, name, parentCategoryId);
-            return category;
+            return new Category(id.Value, name, parentCategoryId);
         }
 
         public static IEnumerable<Category> GetCategories()
@@ -435,8 +431,7 @@ namespace Zalvetor.UFEDPermissionManager.DAL
             string name = GetString(record, "Name");
             int? categoryId = GetInt(record, "CategoryId");
 
-            var oject = new Permission(id.Value, name, categoryId);
-            return oject;
+            return new Permission(id.Value, name, categoryId);
         }
 
         public static IEnumerable<Permission> GetPermissions()
@@ -497,8 +492,7 @@ namespace Zalvetor.UFEDPermissionManager.DAL
             string name = GetString(record, "Name");
             string description = GetString(record, "Description");
 
-            var profile = new Profile(id.Value, name, description);
-            return profile;
+            return new Profile(id.Value, name, description);
         }
 
         public static IEnumerable<Profile> GetProfiles()
@@ -831,9 +825,8 @@ namespace Zalvetor.UFEDPermissionManager.DAL
             // A null Enabled value counts as disabled. Any nonzero value counts as enabled.
             bool enabled = Convert.ToBoolean(GetInt(record, "Enabled").GetValueOrDefault(0));
 
-            var user = new User(id.Value, displayName, username, password,
-                                profileId.Value, description, enabled);
-            return user;
+            return new User(id.Value, displayName, username, password,
+                            profileId.Value, description, enabled);
         }
 
         /// <summary>
@@ -956,7 +949,7 @@ namespace Zalvetor.UFEDPermissionManager.DAL
                     String hash = null;
                     if (password != null)
                     {
-                        hash = Security.CreateHash((password ?? user.Password).ToUnsecureString());
+                        hash = Security.CreateHash(password.ToUnsecureString());
                         changePassword = true;
                     }
                     using (SQLiteTransaction transaction = connection.BeginTransaction())
@@ -1071,8 +1064,7 @@ namespace Zalvetor.UFEDPermissionManager.DAL
 
             // The stored hash is compared against the entered plain text. The comparison itself
             // happens inside Security.MatchHash.
-            bool loginSuccessfull = Security.MatchHash( user.Password.ToUnsecureString(), password.ToUnsecureString());
-            return loginSuccessfull;
+            return Security.MatchHash( user.Password.ToUnsecureString(), password.ToUnsecureString());
         }
 
         /// <summary>

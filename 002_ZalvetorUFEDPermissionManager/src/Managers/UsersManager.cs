@@ -48,8 +48,7 @@ namespace Zalvetor.UFEDPermissionManager.Managers
 
         public static LoginResult Login()
         {
-            UsersManager current = new UsersManager();
-            Current = current;
+            Current = new UsersManager();
 
             return LoginResult.Success;
         }
@@ -61,8 +60,7 @@ namespace Zalvetor.UFEDPermissionManager.Managers
 
             if (isLoggedIn)
             {
-                UsersManager current = new UsersManager(user);
-                Current = current;
+                Current = new UsersManager(user);
 
                 return LoginResult.Success;
             }
@@ -83,8 +81,7 @@ namespace Zalvetor.UFEDPermissionManager.Managers
                 throw new SecurityException("Old password is incorrect!");
             }
 
-            var result = DataProvider.ChangeUserPassword(user, newPassword);
-            return result;
+            return DataProvider.ChangeUserPassword(user, newPassword);
         }
 
         public static bool AnyApplicationUsersExist

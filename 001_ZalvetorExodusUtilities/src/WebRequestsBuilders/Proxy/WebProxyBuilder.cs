@@ -19,11 +19,10 @@ namespace Zalvetor.Exodus.Utilities.WebRequestsBuilders.Proxy
         /// </summary>
         public virtual WebProxy Construct()
         {
-            var proxy = new WebProxy
+            return new WebProxy
             {
                 Address = _proxyUri,
             };
-            return proxy;
         }
     }
 }
