@@ -100,8 +100,7 @@ namespace Zalvetor.UFEDPermissionManager
 
             try
             {
-                
-                    // get temp directory
+                // get temp directory
                 string unzipPath = Path.Combine(Path.GetTempPath(), "ZalvetorPermissions");
 
                 try
@@ -176,10 +175,10 @@ namespace Zalvetor.UFEDPermissionManager
             }
         }
 
-        private static void DeleteDirectory(string target_dir)
+        private static void DeleteDirectory(string targetDir)
         {
-            string[] files = Directory.GetFiles(target_dir);
-            string[] dirs = Directory.GetDirectories(target_dir);
+            string[] files = Directory.GetFiles(targetDir);
+            string[] dirs = Directory.GetDirectories(targetDir);
 
             foreach (string file in files)
             {
@@ -194,7 +193,7 @@ namespace Zalvetor.UFEDPermissionManager
                 DeleteDirectory(dir);
             }
 
-            new DirectoryInfo(target_dir) { Attributes = FileAttributes.Normal }.Delete(true);
+            new DirectoryInfo(targetDir) { Attributes = FileAttributes.Normal }.Delete(true);
         }
     }
 }

@@ -376,7 +376,7 @@ namespace Zalvetor.UFEDPermissionManager.DAL
             return nonQueryResult > 0;
         }
 
-        #endregion Crime Type
+        #endregion CrimeType
 
         #region Category
 
@@ -410,7 +410,7 @@ namespace Zalvetor.UFEDPermissionManager.DAL
 
         #endregion Category
 
-        #region Object
+        #region Permission
 
         /// <summary>
         /// CategoryId stays nullable. Only Id is required.
@@ -468,7 +468,7 @@ namespace Zalvetor.UFEDPermissionManager.DAL
             return records.Select(ConvertToPermission);
         }
 
-        #endregion Object
+        #endregion Permission
 
         #region Profile
 
